@@ -1,0 +1,15 @@
+using System;
+
+namespace PhotoEffect
+{
+    public class ResourcesStrings
+    {
+        public string strSaveTitle = "Save photo";
+        public string strApply = "Apply";
+        public string strCancel = "Cancel";
+        public string strOriginalPhoto = "Back to the original photo";
+        public string strSharpen = "Sharpen";
+        public string strSharpenEdge = "Sharpen edge";
+        public string strLoginTips = "Please sign in to the photo gallery to save your photo. If you have no account yet, please sign up first.";
+    }
+}
