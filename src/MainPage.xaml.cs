@@ -543,7 +543,7 @@ namespace PhotoEffect
                 {
                     System.IO.Stream st = saveFileDialog.OpenFile();
                     JpegEncoder enc = new JpegEncoder();
-                    enc.Quality = 100;
+                    enc.Quality = imageQuality;
                     ViscomsoftImageExt.ExtendedImage img = _wtOriginalTempBitmap.ToImage();
                     enc.Encode(img, st);
                     st.Close();
