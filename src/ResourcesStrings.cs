@@ -11,5 +11,6 @@ namespace PhotoEffect
         public string strSharpen = "Sharpen";
         public string strSharpenEdge = "Sharpen edge";
         public string strLoginTips = "Please sign in to the photo gallery to save your photo. If you have no account yet, please sign up first.";
+        public string strLoginEmpty = "Please enter your user name and password.";
     }
 }
