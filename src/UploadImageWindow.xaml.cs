@@ -22,31 +22,50 @@ namespace PhotoEffect
                 + "?username=" + Uri.EscapeDataString(strUserName ?? "")
                 + "&password=" + Uri.EscapeDataString(strPassword ?? "")
                 + "&filename=" + Uri.EscapeDataString("photoeffect" + iNumber + ".jpg");
-            WebClient uploadClient = new WebClient();
-            uploadClient.OpenWriteCompleted += new OpenWriteCompletedEventHandler(webClient_OpenWriteCompleted);
-            uploadClient.WriteStreamClosed += new WriteStreamClosedEventHandler(webClient_WriteStreamClosed);
-            uploadClient.OpenWriteAsync(new Uri(address, UriKind.Absolute), "POST");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(new Uri(address, UriKind.Absolute));
+            request.Method = "POST";
+            request.BeginGetRequestStream(new AsyncCallback(request_GetRequestStream), request);
         }
 
-        private void webClient_OpenWriteCompleted(object sender, OpenWriteCompletedEventArgs e)
+        // Writes the photo as the body of the POST, then asks for the answer.
+        private void request_GetRequestStream(IAsyncResult result)
         {
-            if (e.Error != null)
+            HttpWebRequest request = (HttpWebRequest)result.AsyncState;
+            try
             {
-                this.textBlock1.Text = (System.Windows.Application.Current as App)._ResourcesStrins.strUploadFailed;
-                return;
+                Stream requestStream = request.EndGetRequestStream(result);
+                byte[] buffer = new byte[_stream.Length];
+                _stream.Position = 0;
+                _stream.Read(buffer, 0, buffer.Length);
+                requestStream.Write(buffer, 0, buffer.Length);
+                requestStream.Close();
+                request.BeginGetResponse(new AsyncCallback(request_GetResponse), request);
             }
-
-            byte[] buffer = new byte[_stream.Length];
-            _stream.Position = 0;
-            _stream.Read(buffer, 0, buffer.Length);
-            e.Result.Write(buffer, 0, buffer.Length);
-            e.Result.Close();
+            catch (WebException)
+            {
+                this.Dispatcher.BeginInvoke(new Action<bool>(ShowResult), false);
+            }
         }
 
-        // The answer comes here; a refusal arrives as an error.
-        private void webClient_WriteStreamClosed(object sender, WriteStreamClosedEventArgs e)
+        // The answer comes here, off the UI thread; a refusal arrives as a WebException.
+        private void request_GetResponse(IAsyncResult result)
         {
-            if (e.Error == null)
+            HttpWebRequest request = (HttpWebRequest)result.AsyncState;
+            bool bDone = true;
+            try
+            {
+                request.EndGetResponse(result).Close();
+            }
+            catch (WebException)
+            {
+                bDone = false;
+            }
+            this.Dispatcher.BeginInvoke(new Action<bool>(ShowResult), bDone);
+        }
+
+        private void ShowResult(bool bDone)
+        {
+            if (bDone)
             {
                 this.textBlock1.Text = (System.Windows.Application.Current as App)._ResourcesStrins.strUploadDone;
             }
