@@ -35,16 +35,24 @@ namespace PhotoEffect
 
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            // Each side is capped on its own, so the ratio is not kept. For example, 3000x1854
-            // becomes 2592x1854.
+            // Each side is capped; with the ratio kept, the other side follows. For example,
+            // 3000x1854 at 1.618 becomes 2592x1601.
             if (iWidth > 2592)
             {
                 iWidth = 2592;
+                if (this.checkBox3.IsChecked == true)
+                {
+                    iHeight = (int)((double)iWidth / _iAspectRatio);
+                }
             }
 
             if (iHeight > 1944)
             {
                 iHeight = 1944;
+                if (this.checkBox3.IsChecked == true)
+                {
+                    iWidth = (int)((double)iHeight * _iAspectRatio);
+                }
             }
 
             this.DialogResult = true;

@@ -170,6 +170,7 @@ namespace PhotoEffect
             {
                 StreamReader reader = new StreamReader(e.Result);
                 string strmsg = reader.ReadToEnd();
+                reader.Close();
                 FindTitle(strmsg);
             }
         }
@@ -279,6 +280,7 @@ namespace PhotoEffect
 
                 case 0:
                     BitmapImage firstPage = new BitmapImage();
+                    _stream.Position = 0;
                     firstPage.SetSource(_stream);
                     WriteableBitmap wbitmap = new WriteableBitmap(firstPage);
                     wbitmap.Invalidate();
@@ -429,6 +431,10 @@ namespace PhotoEffect
             if (openFile.ShowDialog() == true)
             {
               
+                if (_stream != null)
+                {
+                    _stream.Close();
+                }
                 _stream = (openFile.File.OpenRead());
                 BitmapImage bitmapPicked = new BitmapImage();
 
@@ -1514,6 +1520,7 @@ namespace PhotoEffect
                 StreamReader reader = new StreamReader(e.Result);
 
                 string loginMessagestr = reader.ReadToEnd();
+                reader.Close();
 
                 if (loginMessagestr == "success")
                 {
@@ -1534,6 +1541,10 @@ namespace PhotoEffect
                     }
                          
                 }
+            }
+            else
+            {
+                showMessageBox((System.Windows.Application.Current as App)._ResourcesStrins.strConnectFailed);
             }
 
         }
@@ -1614,7 +1625,7 @@ namespace PhotoEffect
      
             SetListboxLostFocus();
             
-            var scale = 1.618;
+            var scale = (double)_wtOriginalTempBitmap.PixelWidth / _wtOriginalTempBitmap.PixelHeight;
 
             FunctionSetWindow functionDialog = new FunctionSetWindow(scale);
             functionDialog.Show();
