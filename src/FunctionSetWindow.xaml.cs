@@ -19,7 +19,7 @@ namespace PhotoEffect
         private bool _bIsChangedWidthValue = false;
         private bool _bIsChangedHeightValue = false;
 
-        private double _iAspectRatio = 1.618;
+        private double _dAspectRatio = 1.618;
 
         public FunctionSetWindow(double AspectRatio)
         {
@@ -28,7 +28,7 @@ namespace PhotoEffect
             // The slider starts at 0, so this fires ValueChanged, which fills textBox1 and
             // _iJPEGQuality.
             this.slider1.Value = 100;
-            _iAspectRatio = AspectRatio;
+            _dAspectRatio = AspectRatio;
 
             this.Title = (System.Windows.Application.Current as App)._ResourcesStrins.strSaveTitle;
         }
@@ -42,7 +42,7 @@ namespace PhotoEffect
                 iWidth = 2592;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iHeight = (int)((double)iWidth / _iAspectRatio);
+                    iHeight = (int)((double)iWidth / _dAspectRatio);
                 }
             }
 
@@ -51,7 +51,7 @@ namespace PhotoEffect
                 iHeight = 1944;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iWidth = (int)((double)iHeight * _iAspectRatio);
+                    iWidth = (int)((double)iHeight * _dAspectRatio);
                 }
             }
 
@@ -114,7 +114,7 @@ namespace PhotoEffect
                 {
                     // The ratio is width/height and the int cast truncates. For example, width
                     // 1000 at 1.618 gives height 618, but typing 618 back gives width 999.
-                    iHeight = (int)((double)iWidth / _iAspectRatio);
+                    iHeight = (int)((double)iWidth / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                 }
             }
@@ -125,7 +125,7 @@ namespace PhotoEffect
                 iWidth = 640;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iHeight = (int)(640d / _iAspectRatio);
+                    iHeight = (int)(640d / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                 }
             }
@@ -146,7 +146,7 @@ namespace PhotoEffect
 
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iWidth = (int)((double)iHeight * _iAspectRatio);
+                    iWidth = (int)((double)iHeight * _dAspectRatio);
                     textBox2.Text = iWidth.ToString();
                 }
             }
@@ -156,7 +156,7 @@ namespace PhotoEffect
                 iHeight = 480;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iWidth = (int)(480d * _iAspectRatio);
+                    iWidth = (int)(480d * _dAspectRatio);
                     textBox2.Text = iWidth.ToString();
                 }
             }
@@ -174,13 +174,13 @@ namespace PhotoEffect
                     _bIsChangedHeightValue = true;
 
                     iWidth = Convert.ToInt32(textBox2.Text);
-                    iHeight = (int)((double)iWidth / _iAspectRatio);
+                    iHeight = (int)((double)iWidth / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                 }
                 catch
                 {
                     iWidth = 640;
-                    iHeight = (int)(640d / _iAspectRatio);
+                    iHeight = (int)(640d / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                     textBox2.Text = iWidth.ToString();
                 }

@@ -555,7 +555,7 @@ namespace PhotoEffect
                     st.Close();
                 }
 
-                int getRandumNumber = DateTime.Now.Second;
+                int uploadNumber = DateTime.Now.Second;
                 JpegEncoder enc2 = new JpegEncoder();
                 string uploadImage = enc2.EncodeToString(ReduceUploadImageSize(_wtOriginalTempBitmap));
 
@@ -566,7 +566,7 @@ namespace PhotoEffect
                 {
                     if (isUploadImage)
                     {
-                        UploadImageWindow uploadWindow = new UploadImageWindow(getRandumNumber, s, strUserName, strPassword);
+                        UploadImageWindow uploadWindow = new UploadImageWindow(uploadNumber, s, strUserName, strPassword);
                         uploadWindow.Show();
                     }
                 }
@@ -725,7 +725,7 @@ namespace PhotoEffect
                         ((Slider)(((StackPanel)item.Children[1]).Children[0])).Minimum = 0;
                         ((Slider)(((StackPanel)item.Children[1]).Children[0])).Value = 123;
 
-                        ((Slider)(((StackPanel)item.Children[1]).Children[0])).ValueChanged += new RoutedPropertyChangedEventHandler<double>(MainPage_ValueChanged);
+                        ((Slider)(((StackPanel)item.Children[1]).Children[0])).ValueChanged += new RoutedPropertyChangedEventHandler<double>(Hue_ValueChanged);
                         break;
                     case 2:
                         InitImageEffect();
@@ -1010,7 +1010,7 @@ namespace PhotoEffect
             image1.Source = imageEffects.GetSource();
         }
 
-        void MainPage_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        void Hue_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             InitImageEffect();
             imageEffects.Hue((int)e.NewValue, (int)e.NewValue, (int)e.NewValue);
@@ -1524,7 +1524,7 @@ namespace PhotoEffect
 
                 if (loginMessagestr == "success")
                 {
-                    saveGif();
+                    saveJpeg();
                 }
                 else
                 {
@@ -1591,8 +1591,8 @@ namespace PhotoEffect
                     return;
                 }
                 strUserName = message.Substring(9, indexlocation - 9);
-                string strqq = message.Substring(indexlocation + 1);
-                int indexlocationtwo = strqq.IndexOf(';');
+                string strRest = message.Substring(indexlocation + 1);
+                int indexlocationtwo = strRest.IndexOf(';');
                 if (indexlocationtwo == -1)
                 {
                     Connect(strUserName,  strPassword);
@@ -1603,7 +1603,7 @@ namespace PhotoEffect
                     return;
                 }
 
-                strPassword = strqq.Substring(9, indexlocationtwo - 9);
+                strPassword = strRest.Substring(9, indexlocationtwo - 9);
                 isfs.Dispose();
                 isfs.Close();
 
@@ -1612,7 +1612,7 @@ namespace PhotoEffect
             Connect(strUserName, strPassword);
     }
 
-        private void saveGif()
+        private void saveJpeg()
         {
             if (_IsFindTitle == false)
             {
