@@ -42,7 +42,7 @@ namespace PhotoEffect
                 iWidth = 2592;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iHeight = (int)((double)iWidth / _dAspectRatio);
+                    iHeight = (int)(iWidth / _dAspectRatio);
                 }
             }
 
@@ -51,7 +51,7 @@ namespace PhotoEffect
                 iHeight = 1944;
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iWidth = (int)((double)iHeight * _dAspectRatio);
+                    iWidth = (int)(iHeight * _dAspectRatio);
                 }
             }
 
@@ -114,7 +114,7 @@ namespace PhotoEffect
                 {
                     // The ratio is width/height and the int cast truncates. For example, width
                     // 1000 at 1.618 gives height 618, but typing 618 back gives width 999.
-                    iHeight = (int)((double)iWidth / _dAspectRatio);
+                    iHeight = (int)(iWidth / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                 }
             }
@@ -146,7 +146,7 @@ namespace PhotoEffect
 
                 if (this.checkBox3.IsChecked == true)
                 {
-                    iWidth = (int)((double)iHeight * _dAspectRatio);
+                    iWidth = (int)(iHeight * _dAspectRatio);
                     textBox2.Text = iWidth.ToString();
                 }
             }
@@ -174,7 +174,7 @@ namespace PhotoEffect
                     _bIsChangedHeightValue = true;
 
                     iWidth = Convert.ToInt32(textBox2.Text);
-                    iHeight = (int)((double)iWidth / _dAspectRatio);
+                    iHeight = (int)(iWidth / _dAspectRatio);
                     textBox3.Text = iHeight.ToString();
                 }
                 catch

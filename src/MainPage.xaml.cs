@@ -255,9 +255,6 @@ namespace PhotoEffect
                 _OpenFileThenShowWidth = _wtMirror.PixelWidth;
                 _OpenFileThenShowHeight = _wtMirror.PixelHeight;
                 imagewm.Source = _wtMirror;
-                TranslateTransform tt = new TranslateTransform();
-                tt.X = _wBitampSource.PixelWidth * 0.4 /2;
-                tt.Y = 0;
                 _wBitampSource = new WriteableBitmap(_OpenFileThenShowWidth, _OpenFileThenShowHeight);
                 _wBitampSource.Render(imagewm, null);
                 _wBitampSource.Invalidate();
@@ -289,7 +286,7 @@ namespace PhotoEffect
                     OriginalimageEffects.SetChoose(wbitmap, ((0) & 0xFF), (((0) >> 8) & 0xFF));
                     _OpenFileThenShowWidth = _OldShowWidth;
                     _OpenFileThenShowHeight = _OldShowHeight;
-                    isMirror = (false);
+                    isMirror = false;
                     break;
                 case 1:
                     OriginalimageEffects.Hue((int)sld.Value, (int)sld.Value, (int)sld.Value);
@@ -357,7 +354,7 @@ namespace PhotoEffect
                     image.Source = UpdateReflection(_wtOriginalTempBitmap);
                     int k = Convert.ToInt32(_wtOriginalTempBitmap.PixelWidth*0.6);
                     _wtOriginalTempBitmap = new WriteableBitmap(k, _wtOriginalTempBitmap.PixelHeight);
-                    isMirror = (true);
+                    isMirror = true;
                     _wtOriginalTempBitmap.Render(image, null);
                     _wtOriginalTempBitmap.Invalidate();
                     OriginalimageEffects = new ImageEffects(_wtOriginalTempBitmap);
@@ -379,8 +376,8 @@ namespace PhotoEffect
                     ChangePageTurnCanvasSize(true, _wtOriginalTempBitmap.PixelWidth,_wtOriginalTempBitmap.PixelHeight);
                     ClearAllCanvas();
                     InitCanvas(_wtOriginalTempBitmap);
-                    double bitRate = (double)(wtOriginalSourceBitmap.PixelWidth) / (double)(_wBitampSource.PixelWidth);
-                    image.Source = _ptf.TurnPage((sld.Value) * bitRate);
+                    double bitRate = (double)wtOriginalSourceBitmap.PixelWidth / _wBitampSource.PixelWidth;
+                    image.Source = _ptf.TurnPage(sld.Value * bitRate);
                     _wtOriginalTempBitmap = new WriteableBitmap(image, null);
                     _wtOriginalTempBitmap.Invalidate(); 
                     OriginalimageEffects = new ImageEffects(_wtOriginalTempBitmap);
@@ -435,7 +432,7 @@ namespace PhotoEffect
                 {
                     _stream.Close();
                 }
-                _stream = (openFile.File.OpenRead());
+                _stream = openFile.File.OpenRead();
                 BitmapImage bitmapPicked = new BitmapImage();
 
 
@@ -455,25 +452,25 @@ namespace PhotoEffect
                         {
                             if (bitmapPicked.PixelHeight >= bitmapPicked.PixelWidth)
                             {
-                                image.Width = 600 * ((double)bitmapPicked.PixelWidth / (double)bitmapPicked.PixelHeight);
+                                image.Width = 600 * ((double)bitmapPicked.PixelWidth / bitmapPicked.PixelHeight);
                                 image.Height = 600;
                             }
                             else 
                             {
                                 image.Width = 800;
-                                image.Height = 800 * ((double)bitmapPicked.PixelHeight / (double)bitmapPicked.PixelWidth);
+                                image.Height = 800 * ((double)bitmapPicked.PixelHeight / bitmapPicked.PixelWidth);
                             }
                         }
                         else
                         {
                             image.Width = 800;
-                            image.Height = 800 * ((double)bitmapPicked.PixelHeight / (double)bitmapPicked.PixelWidth);
+                            image.Height = 800 * ((double)bitmapPicked.PixelHeight / bitmapPicked.PixelWidth);
                         }
                     }
                     else if (bitmapPicked.PixelHeight >= 600)
                     {
 
-                        image.Width = 600 * ((double)bitmapPicked.PixelWidth / (double)bitmapPicked.PixelHeight);
+                        image.Width = 600 * ((double)bitmapPicked.PixelWidth / bitmapPicked.PixelHeight);
                         image.Height = 600;
                     }
                     else 
@@ -499,7 +496,7 @@ namespace PhotoEffect
                     image1.Source = wbOldBitmap;
                     imageEffects.SetKey(7755);
                     imageEffects.SetChoose(wbitmap, (0 & 0xFF), ((0 >> 8) & 0xFF));
-                    isMirror = (false);
+                    isMirror = false;
 
                 }
             }
@@ -615,7 +612,7 @@ namespace PhotoEffect
                     _pageturnCanvasWidth = wtOriginalSourceBitmap.PixelWidth;
                     _PageTurnCanvas.Width = wtOriginalSourceBitmap.PixelWidth;
                 }
-                _pageturnCanvasHeight = (wtOriginalSourceBitmap.PixelHeight);
+                _pageturnCanvasHeight = wtOriginalSourceBitmap.PixelHeight;
                 _PageTurnCanvas.Height = wtOriginalSourceBitmap.PixelHeight;
             }
             else
@@ -649,7 +646,7 @@ namespace PhotoEffect
         {
             if (panelOld != null)
             {
-                (panelOld as StackPanel).Children[1].Visibility = Visibility.Collapsed;
+                panelOld.Children[1].Visibility = Visibility.Collapsed;
                 IsSliderUp = false;
 
                 System.Windows.Controls.Image image = new System.Windows.Controls.Image();
@@ -1280,12 +1277,12 @@ namespace PhotoEffect
 
         private double ComputeAmplitude(int y, int height)
         {
-            return (double)(y * 2) / (double)(height) + 1;
+            return (double)(y * 2) / height + 1;
         }
 
         private double ComputeRipple(int y, int height, double time)
         {
-            double waveCount = (double)y / (double)height;
+            double waveCount = (double)y / height;
 
             return
                 Math.Sin(time + waveCount * 16) +
@@ -1328,12 +1325,12 @@ namespace PhotoEffect
             img = new System.Windows.Controls.Image();
             img.Source = CutBitmap(bitmapSource, 0);
 
-            img.Width = (double)(_pageturnCanvasWidth / 2);
-            img.Height = (double)_pageturnCanvasHeight;
+            img.Width = _pageturnCanvasWidth / 2;
+            img.Height = _pageturnCanvasHeight;
 
             Spread0a.Children.Add(img);
-            Spread0a.Width = (double)(_pageturnCanvasWidth / 2);
-            Spread0a.Height = (double)_pageturnCanvasHeight;
+            Spread0a.Width = _pageturnCanvasWidth / 2;
+            Spread0a.Height = _pageturnCanvasHeight;
 
 
             _PageTurnCanvas.Children.Add(Spread0a);
@@ -1344,12 +1341,12 @@ namespace PhotoEffect
 
             img = new System.Windows.Controls.Image();
             img.Source = CutBitmap(bitmapSource, 1);
-            img.Width = (double)(_pageturnCanvasWidth / 2);
-            img.Height = (double)_pageturnCanvasHeight;
+            img.Width = _pageturnCanvasWidth / 2;
+            img.Height = _pageturnCanvasHeight;
 
             Spread0b.Children.Add(img);
-            Spread0b.Width = (double)(_pageturnCanvasWidth / 2);
-            Spread0b.Height = (double)_pageturnCanvasHeight;
+            Spread0b.Width = _pageturnCanvasWidth / 2;
+            Spread0b.Height = _pageturnCanvasHeight;
             _PageTurnCanvas.Children.Add(Spread0b);
 
             Spread0b.SetValue(Canvas.LeftProperty, (double)_pageturnCanvasWidth / 2);
@@ -1358,8 +1355,8 @@ namespace PhotoEffect
 
             Canvas canvas = new Canvas();
             canvas.Background = new SolidColorBrush(Colors.White);
-            canvas.Width = (double)(_pageturnCanvasWidth / 2);
-            canvas.Height = (double)_pageturnCanvasHeight;
+            canvas.Width = _pageturnCanvasWidth / 2;
+            canvas.Height = _pageturnCanvasHeight;
 
             WriteableBitmap wb = new WriteableBitmap(canvas, null);
             wb.Invalidate();
@@ -1367,12 +1364,12 @@ namespace PhotoEffect
             System.Windows.Controls.Image img3 = new System.Windows.Controls.Image();
             img3.Source = wb;
 
-            img3.Width = (double)(_pageturnCanvasWidth / 2);
-            img3.Height = (double)_pageturnCanvasHeight;
+            img3.Width = _pageturnCanvasWidth / 2;
+            img3.Height = _pageturnCanvasHeight;
             Spread1a.Children.Add(img3);
             img3.Visibility = Visibility.Visible;
-            Spread1a.Width = (double)(_pageturnCanvasWidth / 2);
-            Spread1a.Height = (double)(_pageturnCanvasHeight);
+            Spread1a.Width = _pageturnCanvasWidth / 2;
+            Spread1a.Height = _pageturnCanvasHeight;
             _PageTurnCanvas.Children.Add(Spread1a);
             Spread1a.Visibility = Visibility.Visible;
             Spread1a.SetValue(Canvas.LeftProperty, (double)0);
@@ -1382,12 +1379,12 @@ namespace PhotoEffect
             System.Windows.Controls.Image img4 = new System.Windows.Controls.Image();
             img4.Source = wb;
 
-            img4.Width = (double)(_pageturnCanvasWidth / 2);
-            img4.Height = (double)_pageturnCanvasHeight;
+            img4.Width = _pageturnCanvasWidth / 2;
+            img4.Height = _pageturnCanvasHeight;
             Spread1b.Children.Add(img4);
             img4.Visibility = Visibility.Visible;
-            Spread1b.Width = (double)(_pageturnCanvasWidth / 2);
-            Spread1b.Height = (double)_pageturnCanvasHeight;
+            Spread1b.Width = _pageturnCanvasWidth / 2;
+            Spread1b.Height = _pageturnCanvasHeight;
             _PageTurnCanvas.Children.Add(Spread1b);
             Spread1b.Visibility = Visibility.Visible;
             Spread1b.SetValue(Canvas.LeftProperty, (double)_pageturnCanvasWidth / 2);
@@ -1504,10 +1501,10 @@ namespace PhotoEffect
             string User = Uri.EscapeDataString(strUserName ?? "");
             string Pass = Uri.EscapeDataString(strUserPassword ?? "");
 
-            string paststr = "?username=" + User + "&password=" + Pass + "";
+            string paststr = "?username=" + User + "&password=" + Pass;
 
             // Create a request for the URL. 		
-            string openread = "http://www.photo-gallery.example/social-galleries/index.php/login2/" + paststr + "";
+            string openread = "http://www.photo-gallery.example/social-galleries/index.php/login2/" + paststr;
             WebClient openReadClient = new WebClient();
             openReadClient.OpenReadCompleted += new OpenReadCompletedEventHandler(webClient_OpenReadCompleted2);
             openReadClient.OpenReadAsync(new Uri(openread, UriKind.Absolute));
@@ -1566,7 +1563,6 @@ namespace PhotoEffect
             using (IsolatedStorageFile storeFile = IsolatedStorageFile.GetUserStoreForApplication())
             {
 
-                string[] FileNames = storeFile.GetFileNames();
                 IsolatedStorageFileStream isfs = new IsolatedStorageFileStream("Data.txt", System.IO.FileMode.OpenOrCreate, storeFile);
 
                 StreamReader reader = new StreamReader(isfs);
