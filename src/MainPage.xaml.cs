@@ -1506,11 +1506,11 @@ namespace PhotoEffect
             // Create a request for the URL. 		
             string openread = "http://www.photo-gallery.example/social-galleries/index.php/login2/" + paststr;
             WebClient openReadClient = new WebClient();
-            openReadClient.OpenReadCompleted += new OpenReadCompletedEventHandler(webClient_OpenReadCompleted2);
+            openReadClient.OpenReadCompleted += new OpenReadCompletedEventHandler(loginClient_OpenReadCompleted);
             openReadClient.OpenReadAsync(new Uri(openread, UriKind.Absolute));
         }
 
-        private void webClient_OpenReadCompleted2(object sender, OpenReadCompletedEventArgs e)
+        private void loginClient_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
             if (e.Error == null)
             {
